@@ -15,8 +15,8 @@ namespace ProcessCommunication
         Dictionary<Guid, MessageToClient> _awaitingCallbacks = new Dictionary<Guid, MessageToClient>();
         Queue<MessageToClient> _outputMessageQueue = new Queue<MessageToClient>();
         Queue<MessageToClient> _outputCallbackmessagesQueue = new Queue<MessageToClient>();
-        static Mutex _inputMutex;
-        static Mutex _outputMutex;
+        Mutex _inputMutex;
+        Mutex _outputMutex;
         Queue<MessageToClient> _tempMessageQueue = new Queue<MessageToClient>();
 
         Settings _settings;
@@ -124,6 +124,8 @@ namespace ProcessCommunication
         public void Deinitialize()
         {
             _appRunning = false;
+            _inputThread?.Join();
+            _outputThread?.Join();
             _inputMappedFile?.Dispose();
             _outputMappedFile?.Dispose();
             _inputMappedFile = null;

@@ -1,0 +1,34 @@
+using System;
+using System.IO.MemoryMappedFiles;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace ProcessCommunication.Tests
+{
+    public class StreamStringTests
+    {
+        [Fact]
+        public void WrittenStringIsReadBackUntilTheStreamIsCleared()
+        {
+            using (var map = MemoryMappedFile.CreateOrOpen("stream_" + Guid.NewGuid(), 1024))
+            using (var view = map.CreateViewStream())
+            {
+                var stream = new StreamString(view);
+                Assert.False(stream.DoesStreamContainData());
+
+                stream.WriteString("héllo");
+                view.Position = 0;
+                Assert.Equal("héllo", stream.ReadString());
+                view.Position = 0;
+                var read = new TaskCompletionSource<string>();
+                stream.BeginRead(read.SetResult);
+                Assert.True(read.Task.Wait(5000));
+                Assert.Equal("héllo", read.Task.Result);
+
+                Assert.True(stream.DoesStreamContainData());
+                stream.ClearStream();
+                Assert.False(stream.DoesStreamContainData());
+            }
+        }
+    }
+}
