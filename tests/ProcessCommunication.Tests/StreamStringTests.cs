@@ -1,6 +1,6 @@
 using System;
 using System.IO.MemoryMappedFiles;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace ProcessCommunication.Tests
@@ -20,10 +20,11 @@ namespace ProcessCommunication.Tests
                 view.Position = 0;
                 Assert.Equal("héllo", stream.ReadString());
                 view.Position = 0;
-                var read = new TaskCompletionSource<string>();
-                stream.BeginRead(read.SetResult);
-                Assert.True(read.Task.Wait(5000));
-                Assert.Equal("héllo", read.Task.Result);
+                string read = null;
+                var done = new ManualResetEventSlim();
+                stream.BeginRead(result => { read = result; done.Set(); });
+                Assert.True(done.Wait(5000));
+                Assert.Equal("héllo", read);
 
                 Assert.True(stream.DoesStreamContainData());
                 stream.ClearStream();
