@@ -182,7 +182,7 @@ namespace ProcessCommunication.Tests
             _gameSettings.reopenTargetProcessIfClosed = true;
             _gameSettings.targetProcessName = "not_running_" + Guid.NewGuid();
             _gameSettings.targetProcessPath = script;
-            _gameSettings.delayBetweenRestartAttempt = 300;
+            _gameSettings.delayBetweenRestartAttempt = 500;
 
             _game.Tick();
             Thread.Sleep(100);
