@@ -431,17 +431,17 @@ namespace ProcessCommunication
             if (timeSinceLastRestartAttemptStopWatch.IsRunning && timeSinceLastRestartAttemptStopWatch.ElapsedMilliseconds < _settings.delayBetweenRestartAttempt)
                 return false;
 
-            bool isTargetProcessOpen = false;
+            bool isTargetProcessClosed = false;
 
             try
             {
-                isTargetProcessOpen = _targetProcess == null || _targetProcess.HasExited;
+                isTargetProcessClosed = _targetProcess == null || _targetProcess.HasExited;
             }
             catch (Exception)
             {
             }
 
-            if (isTargetProcessOpen)
+            if (isTargetProcessClosed)
             { 
                 RestartAndResendMessages();
                 OpenTargetProcess();
