@@ -19,8 +19,7 @@ namespace ProcessCommunication
 
         public string ReadString()
         {
-            int len;
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
             ioStream.Read(inBuffer, 0, len);
@@ -30,9 +29,7 @@ namespace ProcessCommunication
 
         public void BeginRead(Action<string> onComplete)
         {
-            int len = 0;
-
-            len = ioStream.ReadByte() * 256;
+            int len = ioStream.ReadByte() * 256;
             len += ioStream.ReadByte();
             var inBuffer = new byte[len];
             ioStream.BeginRead(inBuffer, 0, len, asyncResult => {
@@ -48,7 +45,7 @@ namespace ProcessCommunication
             int len = outBuffer.Length;
             if (len > UInt16.MaxValue)
             {
-                len = (int)UInt16.MaxValue;
+                len = UInt16.MaxValue;
             }
             ioStream.WriteByte((byte)(len / 256));
             ioStream.WriteByte((byte)(len & 255));
